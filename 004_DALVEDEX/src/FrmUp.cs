@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using CA.Common;
+
+namespace DALVEDEX
+{
+    public partial class FrmUp : Form
+    {
+        private string P;
+       private  string SArg;
+        public FrmUp(string p,string sArg)
+        {
+            InitializeComponent();
+            P = p;
+            SArg = sArg;
+        }
+
+        private void FrmUp_Load(object sender, EventArgs e)
+        {
+            label_tips.Text = $"正在下载更新：{P}";
+            string path = "c:\\dalvedex\\up";
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            var downFilePath = $"{path}\\{P}.exe.sxdl";
+            var downFileUrl = $"{"http://download.example"}/{P}.exe";
+            if (File.Exists(downFilePath))
+            {
+                File.Delete(downFilePath);
+            }
+
+            var t = new Thread(() =>
+            {
+                var httpHelper = new HttpHelper();
+                httpHelper.DownLoadCompleted += dn_completed;
+                httpHelper.DownLoadProgressChanged += dn_prc;
+                httpHelper.ErrorMsg += ErrorMsg;
+                httpHelper.DownFile(downFileUrl, downFilePath, $"DALVEDEX_UP_{P}", Guid.NewGuid().ToString());
+            });
+            t.Start();
+        }
+        void dn_prc(long value, long max, string contextId = "")
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new HttpHelper.DownLoadProgressChangedEventHandler(dn_prc), new object[] { value,max,contextId });
+            }
+            else
+            {
+                progressBar.Maximum = (int)max;
+                progressBar.Value = (int)value;
+            }
+        }
+
+        void dn_completed(string downFilePath, string contextId = "")
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new HttpHelper.DownLoadCompletedEventHandler(dn_completed), new object[] { downFilePath,contextId });
+            }
+            else
+            {
+                label_tips.Text = $"下载完成：{P}";
+                var replace = downFilePath.Replace(".sxdl", "");
+                if (File.Exists(replace))
+                {
+                    File.Delete(replace);
+                }
+
+                File.Move(downFilePath, replace);
+
+                Process.Start(replace, SArg);
+                Application.Exit();
+            }
+        }
+
+        void ErrorMsg(string content, string contextId = "")
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new HttpHelper.ErrorMsgEventHandler(ErrorMsg), new object[] { content, contextId });
+            }
+            else
+            {
+                MessageBox.Show(content, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Application.Exit();
+            }
+        }
+        private void FrmUp_FormClosing(object sender, FormClosingEventArgs e)
+        {
+        }
+
+        private void FrmUp_FormClosed(object sender, FormClosedEventArgs e)
+        {
+
+        }
+    }
+}
