@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using TuesPechkin;
-using ALROREN.IPdfHandler;
+using CA.IPdfHandler;
 
 namespace ALROREN.Html2PdfHandler
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Management;
 
-namespace ALROREN.Common
+namespace CA.Common
 {
     public class Common
     {

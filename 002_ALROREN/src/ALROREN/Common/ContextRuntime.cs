@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-namespace ALROREN.Common
+namespace CA.Common
 {
     public class ContextRuntime : IDisposable
     {

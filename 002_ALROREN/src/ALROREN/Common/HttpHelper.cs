@@ -5,12 +5,12 @@ using System.IO;
 
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
-using ALROREN.Common;
-using ALROREN.IPdfHandler;
+using CA.Common;
+using CA.IPdfHandler;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 
-namespace ALROREN.Common
+namespace CA.Common
 {
 
 
@@ -99,7 +99,7 @@ namespace ALROREN.Common
                                 throw new Exception("组件异常：" + filename);
                             }
                             object convException = null;
-                            if (conv.Convert(requestPath, downFilePath, cookies , out convException))
+                            if (conv.Convert(requestPath, downFilePath, cookies , ref convException))
                             {
                                 downSucess = true;
                             }

@@ -1,6 +1,6 @@
 using System;
 
-namespace ALROREN.Common
+namespace CA.Common
 {
     public class LOArg
     {

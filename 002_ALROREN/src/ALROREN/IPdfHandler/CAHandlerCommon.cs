@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 
-namespace ALROREN.IPdfHandler
+namespace CA.IPdfHandler
 {
     public class CAHandlerCommon
     {
