@@ -180,9 +180,8 @@ namespace StubServer
                 return Json(new { ctx = blockCtx });
             }
             string key = Common.FromUrlSafeBase64String(parts[4]);
-            string dir = System.IO.Path.Combine(Folder, "uploads");
-            Directory.CreateDirectory(dir);
-            string file = System.IO.Path.Combine(dir, key);
+            string file = System.IO.Path.Combine(Folder, "uploads", key);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
             using (FileStream fs = new FileStream(file, FileMode.Create))
             {
                 foreach (string c in Encoding.UTF8.GetString(body).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
