@@ -124,7 +124,7 @@ namespace CA.Common
 
             // The resume record is named after contextId, so the same id resumes an interrupted
             // transfer; an empty id shares one ".qnp" file across all uploads.
-            string recordPath = @"c:\dalvedex\Qiniu\";
+            string recordPath = Path.GetFullPath(@"c:\dalvedex\Qiniu\");
             string resumeFileName = recordPath + contextId + ".qnp";
             if (!Directory.Exists(recordPath)) Directory.CreateDirectory(recordPath);
 
