@@ -141,7 +141,7 @@ namespace DALVEDEX
                             if (btn.InvokeRequired)
                             {
                                 Do d = new Do(btn.PerformClick);
-                                this.Invoke(d);
+                                btn.Invoke(d);
                             }
                             else
                             {

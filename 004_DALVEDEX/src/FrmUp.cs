@@ -21,7 +21,7 @@ namespace DALVEDEX
         private void FrmUp_Load(object sender, EventArgs e)
         {
             label_tips.Text = $"正在下载更新：{P}";
-            string path = "c:\\dalvedex\\up";
+            string path = Path.GetFullPath("c:\\dalvedex\\up");
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);

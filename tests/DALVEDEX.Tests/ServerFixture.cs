@@ -27,8 +27,6 @@ namespace DALVEDEX.Tests
             Server.Start();
             Local = "http://127.0.0.1:" + port;
             WebRequest.DefaultWebProxy = new WebProxy(Local);
-            // Mono 把 c:\dalvedex\... 映射为当前目录下的 c:/dalvedex/...，但不会替代码建出这一层层目录
-            foreach (string dir in new[] { "Qiniu", "up", "doc" }) Directory.CreateDirectory("c:/dalvedex/" + dir);
         }
 
         public string Write(string name, string content)

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+
+using DORTELOR;
+using CA.Common;
+
+namespace DALVEDEX
+{
+    /// <summary>
+    /// 文档签章
+    /// </summary>
+    public partial class FrmLauncher : Form
+    {
+        public FrmLauncher(String arg)
+        {
+            InitializeComponent();
+            this.sArg = arg;
+            String[] args1 = arg.Replace("dalvedex://", "").Replace("/", "").Split(new char[] { '?' }, StringSplitOptions.RemoveEmptyEntries);
+            Arg = args1[0];
+            if (args1.Length > 1)
+            {
+                String[] args2 = args1[1].Split(new char[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
+                if (args2.Length > 0) Version = args2[0];
+                if (args2.Length > 1) CaType = args2[1];
+            }
+
+            Com.VersionDict = VersionDict = Com.GetLastVersionDictFromRemote();
+            String lastVersion = (VersionDict != null && VersionDict.ContainsKey("version")) ? VersionDict["version"] : Version;
+            Version = String.Compare(lastVersion, Version) >= 0 ? lastVersion : Version;
+        }
+
+        /// <summary>
+        /// 指定的签章类型
+        /// 当此值有效时会强制直接使用指定的签章软件
+        /// 如无匹配的签章软件则提示用户安装并停止服务
+        /// </summary>
+        private String CaType;
+
+        private String sArg;
+        private String Arg;
+        private String Version;
+
+        /// <summary>
+        /// 某种签章类型的当前版本
+        /// </summary>
+        private Dictionary<String, String> VersionDict;
+
+        private List<String> ComponentFiles;
+
+        private void FrmLauncher_Load(object sender, EventArgs e)
+        {
+            String disca = (Com.VersionDict != null && Com.VersionDict.ContainsKey("discas")) ? Com.VersionDict["discas"] : "";
+            ComponentFiles = Com.GetComponentFiles(System.Windows.Forms.Application.StartupPath + "\\Plugins");
+            DORTELORInterface oTemp;
+            int compLen = ComponentFiles.Count;
+            this.Height = 80 * compLen + 50;
+            List<String> idList = new List<string>();
+
+            int i = -1;
+            for (int j = 0; j < compLen; j++)
+            {
+                oTemp = Com.GetCAObjInOneDLL(ComponentFiles[j]);
+                if (oTemp == null || disca.Contains(oTemp.Id.ToLower()))//被禁用的插件
+                {
+                    this.Height -= 80;
+                    continue;
+                }
+
+                i++;
+                PictureBox pb = new PictureBox();
+                pb.Image = oTemp.Icon;
+                pb.Width = 200;
+                pb.Height = 65;
+                pb.Left = 15;
+                pb.Top = 15 * (i + 1) + i * 65;
+
+                Button btn = new Button();
+                btn.Width = 130;
+                btn.Height = 50;
+                btn.Left = 235;
+                btn.Top = 15 * (i + 1) + i * 65 + 7;
+                btn.Cursor = Cursors.Hand;
+
+                //判断是否需要更新
+                String lastVersion = Version;
+                if (VersionDict != null && VersionDict.ContainsKey(oTemp.Id.ToLower()))
+                {
+                    lastVersion = VersionDict[oTemp.Id.ToLower()];
+                }
+                if (String.Compare(oTemp.Version, lastVersion) >= 0)
+                {
+                    //无须更新
+                    btn.Tag = ComponentFiles[j];
+                    btn.Text = oTemp.Name;
+                    btn.Click += new EventHandler(btn_Click);
+                }
+                else
+                {
+                    //需要更新,检查到有新版组件
+                    btn.Tag = String.Format("{0}_{1}", oTemp.Id, lastVersion);
+                    btn.Text = "更新版本";
+                    btn.ForeColor = Color.Red;
+                    btn.Click += new EventHandler(btn_update_Click);
+                }
+
+                this.Controls.Add(pb);
+                this.Controls.Add(btn);
+                idList.Add(oTemp.Id.ToLower());
+
+                if (String.Compare(oTemp.Version, lastVersion) >= 0
+                    && !String.IsNullOrEmpty(CaType))
+                {
+                    if (CaType.ToLower().Equals(oTemp.Id.ToLower()))
+                    {
+                        System.Threading.Thread t = new System.Threading.Thread(() =>
+                        {
+                            if (btn.InvokeRequired)
+                            {
+                                Do d = new Do(btn.PerformClick);
+                                btn.Invoke(d);
+                            }
+                            else
+                            {
+                                btn.PerformClick();
+                            }
+                        });
+                        t.Start();
+                        break;
+                    }
+                    else
+                    {
+                        btn.Enabled = false;
+                    }
+                }
+            }
+
+            if (!String.IsNullOrEmpty(CaType) && !idList.Exists(t => t == CaType.ToLower()))
+            {
+                String caName = Com.GetCaNameByType(CaType);
+                MessageBox.Show("未安装指定的签章软件，请到http://update.example/?" + CaType + "下载 " + caName + "。",
+                    "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Application.Exit();
+            }
+        }
+
+        public delegate void Do();
+
+        /// <summary>
+        /// 跳转到下载页面
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void btn_update_Click(object sender, EventArgs e)
+        {
+            foreach (Object o in this.Controls)
+            {
+                if (o is Button)
+                {
+                    (o as Button).Enabled = false;
+                }
+            }
+
+            FrmUp fu = new FrmUp((sender as Button).Tag.ToString(), sArg);
+            fu.Show();
+            base.Hide();
+        }
+
+        private void btn_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                foreach (Object o in this.Controls)
+                {
+                    if (o is Button)
+                    {
+                        (o as Button).Enabled = false;
+                    }
+                }
+
+                String dllPath = (sender as Button).Tag.ToString();
+                CA.Common.Arg arg = new CA.Common.Arg();
+                arg.GetArg(Arg);
+
+                FrmMain form = new FrmMain(dllPath, arg);
+                base.Hide();
+                form.Show();
+            }
+            catch (Exception ee)
+            {
+                MessageBox.Show(ee.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Application.Exit();
+            }
+        }
+    }
+}
