@@ -35,18 +35,18 @@ namespace DALVEDEX.Tests
                 Form[] forms;
                 try { forms = Application.OpenForms.Cast<Form>().ToArray(); }
                 catch (InvalidOperationException) { continue; }
-                foreach (Form f in forms.Where(x => !done.Contains(x) && x.IsHandleCreated))
+                forms = forms.Where(x => !done.Contains(x) && x.IsHandleCreated).ToArray();
+                Form[] boxes = forms.Where(MessageBoxForm.IsInstanceOfType).ToArray();
+                // 先记下消息框内容，再让 act 处理其它窗体，最后关掉消息框
+                messages.AddRange(boxes.Select(f => f.Text + "|" + MessageBoxForm.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)));
+                foreach (Form f in forms.Except(boxes))
                 {
-                    if (MessageBoxForm.IsInstanceOfType(f))
-                    {
-                        messages.Add(f.Text + "|" + MessageBoxForm.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
-                        done.Add(f);
-                        f.BeginInvoke(new Action(f.Close));
-                    }
-                    else if (act != null && act(f, messages))
-                    {
-                        done.Add(f);
-                    }
+                    if (act != null && act(f, messages)) done.Add(f);
+                }
+                foreach (Form f in boxes)
+                {
+                    done.Add(f);
+                    f.BeginInvoke(new Action(f.Close));
                 }
             }
             bool timedOut = t.IsAlive;
@@ -60,10 +60,11 @@ namespace DALVEDEX.Tests
             return messages;
         }
 
-        /// <summary>在窗体线程上读取控件</summary>
+        /// <summary>在窗体线程上读取控件（窗体线程已结束时不等待）</summary>
         public static T Get<T>(Form f, Func<T> read)
         {
-            return (T)f.Invoke(read);
+            IAsyncResult r = f.BeginInvoke(read);
+            return r.AsyncWaitHandle.WaitOne(5000) ? (T)f.EndInvoke(r) : default(T);
         }
 
         /// <summary>按名称或文字找到可用的按钮并点击</summary>
