@@ -73,7 +73,7 @@ namespace DALVEDEX
                 System.Threading.Thread t = new System.Threading.Thread(() =>
                     {
                         HttpHelper hh = new HttpHelper();
-                        hh.DownLoadProgressChanged += new HttpHelper.DownLoadProgressChangedEventHandler(dn_prc);
+                        hh.DownLoadProgressChanged += new HttpHelper.DownLoadProgressChangedEventHandler(prc);
                         hh.DownLoadCompleted += new HttpHelper.DownLoadCompletedEventHandler(dn_completed);
                         hh.ErrorMsg += new HttpHelper.ErrorMsgEventHandler(ErrorMsg);
                         hh.DownFile(Arg.Url, DownFilePath, UserAgent, Guid.NewGuid().ToString());
@@ -127,7 +127,7 @@ namespace DALVEDEX
                     else
                     {
                         HttpHelper hh = new HttpHelper();
-                        hh.UpLoadProgressChanged += new HttpHelper.UpLoadProgressChangedEventHandler(up_prc);
+                        hh.UpLoadProgressChanged += new HttpHelper.UpLoadProgressChangedEventHandler(prc);
                         hh.UpLoadCompleted += new HttpHelper.UpLoadCompletedEventHandler(up_completed);
                         hh.ErrorMsg += new HttpHelper.ErrorMsgEventHandler(ErrorMsg);
                         hh.UpFile(Arg.Up, new String[] { SaveFilePath }, nv, UserAgent, Guid.NewGuid().ToString());
@@ -141,11 +141,6 @@ namespace DALVEDEX
                 MessageBox.Show("提交签章失败：" + ee.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 labelTip.Text = "提交签章失败";
             }
-        }
-
-        private void dn_prc(long value, long max, String contextId = "")
-        {
-            up_prc(value, max, contextId);
         }
 
         private void dn_completed(String downFilePath, String contextId = "")
@@ -168,7 +163,7 @@ namespace DALVEDEX
             }
         }
 
-        private void up_prc(long value, long max, String contextId = "")
+        private void prc(long value, long max, String contextId = "")
         {
             qn_prc(value, max, null, contextId);
         }
