@@ -90,12 +90,7 @@ namespace DALVEDEX.Tests
                 "class Installer { static void Main(string[] a) { System.IO.File.WriteAllText(@\"" + marker + "\", string.Join(\" \", a)); } }");
             Assert.False(cr.Errors.HasErrors);
             string link = Seal("http://docs.example/a.pdf", "http://site.example/up", null, "");
-            int progress = 0;
-            Ui.Run(link, (f, m) =>
-            {
-                if (FormName(f) == "FrmUp") progress = Math.Max(progress, Ui.Get(f, () => Ui.All(f).OfType<ProgressBar>().Single().Value));
-                return FormName(f) == "FrmLauncher" && Ui.Click(f, "更新版本");
-            });
+            Ui.Run(link, (f, m) => FormName(f) == "FrmLauncher" && Ui.Click(f, "更新版本"));
             for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(200);
             Assert.Equal(link, File.ReadAllText(marker));
             Assert.True(File.Exists("c:/dalvedex/up/QUATETIX_20991231.exe"));
