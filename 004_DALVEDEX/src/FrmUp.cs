@@ -21,7 +21,8 @@ namespace DALVEDEX
         private void FrmUp_Load(object sender, EventArgs e)
         {
             label_tips.Text = $"正在下载更新：{P}";
-            string path = Path.GetFullPath("c:\\dalvedex\\up");
+            // 安装程序下载到当前用户自己的目录，其他用户无法替换它
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dalvedex", "up");
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);

@@ -89,12 +89,15 @@ namespace DALVEDEX.Tests
             CompilerResults cr = new CSharpCodeProvider().CompileAssemblyFromSource(cp,
                 "class Installer { static void Main(string[] a) { System.IO.File.WriteAllText(@\"" + marker + "\", string.Join(\" \", a)); } }");
             Assert.False(cr.Errors.HasErrors);
+            // 安装程序下载到当前用户的目录
+            string up = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dalvedex", "up");
+            if (Directory.Exists(up)) Directory.Delete(up, true);
             string link = Seal("http://docs.example/a.pdf", "http://site.example/up", null, "");
             Ui.Run(link, (f, m) => FormName(f) == "FrmLauncher" && Ui.Click(f, "更新版本"));
             for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(200);
             Assert.Equal(link, File.ReadAllText(marker));
-            Assert.True(File.Exists("c:/dalvedex/up/QUATETIX_20991231.exe"));
-            Assert.False(File.Exists("c:/dalvedex/up/QUATETIX_20991231.exe.sxdl"));
+            Assert.True(File.Exists(Path.Combine(up, "QUATETIX_20991231.exe")));
+            Assert.False(File.Exists(Path.Combine(up, "QUATETIX_20991231.exe.sxdl")));
         }
 
         [Fact]
