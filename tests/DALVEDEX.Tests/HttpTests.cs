@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using CA.Common;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -169,6 +170,31 @@ namespace DALVEDEX.Tests
             string[] parts = token.Split(':');
             _f.Write("forged", "\"" + parts[0] + ":forged:" + parts[2] + "\"");
             Assert.StartsWith("错误:错误信息：未获得授权", Submit("http://site.example/forged", file).Last());
+        }
+
+        [Fact]
+        public void ConcurrentSubmitKeepsItsOwnResult()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "pdf");
+            string[] parts = HttpHelper.HttpGet("http://site.example/token?bucket=b4").Replace("\"", "").Split(':');
+            _f.Write("forged4", "\"" + parts[0] + ":forged:" + parts[2] + "\"");
+            // 第一次上传完成、检查结果之前，另一线程上的提交被拒
+            List<string> refused = null;
+            QNHelper.UpLoadProgressChangedEventHandler between = (v, m, t, c) =>
+            {
+                if (t != "正在检测上传完整性" || refused != null) return;
+                refused = new List<string>();
+                Thread other = new Thread(() => refused = Submit("http://site.example/forged4", file));
+                other.Start();
+                other.Join();
+            };
+            QNHelper.UpLoadProgressChanged += between;
+            List<string> seen;
+            try { seen = Submit("http://site.example/token?bucket=b4", file); }
+            finally { QNHelper.UpLoadProgressChanged -= between; }
+            Assert.StartsWith("错误:错误信息：未获得授权", refused.Last());
+            Assert.StartsWith("完成:已收到 /qnup：p,QNResult", seen.Last());
         }
 
         [Fact]

@@ -99,11 +99,14 @@ namespace CA.Common
         public static event UpLoadCompletedEventHandler UpLoadCompleted;
 
         /// <summary>
-        /// These fields carry one upload's outcome from UpFile back to the caller, so two submits
-        /// running at once would overwrite each other's result.
+        /// These fields carry one upload's outcome from UpFile back to the caller on the same
+        /// thread, so two submits running at once on separate threads keep their own result.
         /// </summary>
+        [ThreadStatic]
         private static string _respJson;
+        [ThreadStatic]
         private static bool _isOk;
+        [ThreadStatic]
         private static int _code;
 
         /// <summary>
