@@ -88,6 +88,8 @@ namespace DALVEDEX.Tests
             Assert.Equal("二", _f.Server.Posts.Last(p => p.Path == "/form").Fields["b"]);
             Assert.StartsWith("已收到 /json：", HttpHelper.HttpPostJson("http://site.example/json", "{\"x\":1}"));
             Assert.Equal("{\"x\":1}", _f.Server.Posts.Last(p => p.Path == "/json").Body);
+            // 每次请求都设置证书回调，但只留一个
+            Assert.Single(System.Net.ServicePointManager.ServerCertificateValidationCallback.GetInvocationList());
         }
 
         [Fact]

@@ -125,7 +125,7 @@ namespace CA.Common
                         || url.ToLower().StartsWith("https://")))
                         {
                             ctx.SetValue("尝试服务端下载", "");
-                            ServicePointManager.ServerCertificateValidationCallback +=
+                            ServicePointManager.ServerCertificateValidationCallback =
                               new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
                             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                             request.UserAgent = userAgent;
@@ -217,7 +217,7 @@ namespace CA.Common
                     byte[] beginBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
                     byte[] endBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
 
-                    ServicePointManager.ServerCertificateValidationCallback +=
+                    ServicePointManager.ServerCertificateValidationCallback =
                                                  new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
 
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -308,7 +308,7 @@ namespace CA.Common
         #region 静态 - HTTP Get
         public static string HttpGet(string url, string userAgent = "")
         {
-            ServicePointManager.ServerCertificateValidationCallback +=new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
+            ServicePointManager.ServerCertificateValidationCallback =new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "GET";
             request.KeepAlive = false;
@@ -332,7 +332,7 @@ namespace CA.Common
             byte[] beginBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
             byte[] endBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
 
-            ServicePointManager.ServerCertificateValidationCallback +=
+            ServicePointManager.ServerCertificateValidationCallback =
                                          new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -377,7 +377,7 @@ namespace CA.Common
         public static string HttpPostJson(string url, string json, string userAgent = ""
             )
         {
-            ServicePointManager.ServerCertificateValidationCallback +=
+            ServicePointManager.ServerCertificateValidationCallback =
                                          new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -418,7 +418,7 @@ namespace CA.Common
             try
             {
                 HttpRequestBefore?.Invoke(contextId);
-                ServicePointManager.ServerCertificateValidationCallback +=
+                ServicePointManager.ServerCertificateValidationCallback =
                                     new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
@@ -460,7 +460,7 @@ namespace CA.Common
                 byte[] beginBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "\r\n");
                 byte[] endBoundary = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
 
-                ServicePointManager.ServerCertificateValidationCallback +=
+                ServicePointManager.ServerCertificateValidationCallback =
                                              new System.Net.Security.RemoteCertificateValidationCallback(RemoteCertificateValidate);
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
