@@ -23,9 +23,11 @@ namespace QUATETIX
                 // embedded as an item named ca.bmp under the default namespace QUATETIX; a rename
                 // of either makes the stream null.
                 Type classType = MethodBase.GetCurrentMethod().DeclaringType;
+                // The image is copied, so the one returned does not need the stream closed below.
                 using (System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("{0}.{1}", classType.Namespace, "ca.bmp")))
+                using (Image source = Image.FromStream(stream))
                 {
-                    image = Image.FromStream(stream);
+                    image = new Bitmap(source);
                 }
                 return image;
             }
