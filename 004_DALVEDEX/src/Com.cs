@@ -114,6 +114,23 @@ namespace DALVEDEX
             }
         }
 
+        /// <summary>
+        /// 比较两个版本号：按“.”分段，数字段按数值比较（1.10 比 1.9 新），其余按文字比较
+        /// </summary>
+        /// <returns>小于0：v1较旧；0：相同；大于0：v1较新</returns>
+        public static int CompareVersion(String v1, String v2)
+        {
+            if (v1 == null || v2 == null) return String.Compare(v1, v2);
+            String[] a = v1.Split('.'), b = v2.Split('.');
+            for (int i = 0; i < Math.Max(a.Length, b.Length); i++)
+            {
+                String x = i < a.Length ? a[i] : "0", y = i < b.Length ? b[i] : "0";
+                long m, n;
+                int rst = long.TryParse(x, out m) && long.TryParse(y, out n) ? m.CompareTo(n) : String.Compare(x, y);
+                if (rst != 0) return rst;
+            }
+            return 0;
+        }
 
         public static String GetCaNameByType(String caType)
         {

@@ -28,7 +28,7 @@ namespace DALVEDEX
 
             Com.VersionDict = VersionDict = Com.GetLastVersionDictFromRemote();
             String lastVersion = (VersionDict != null && VersionDict.ContainsKey("version")) ? VersionDict["version"] : Version;
-            Version = String.Compare(lastVersion, Version) >= 0 ? lastVersion : Version;
+            Version = Com.CompareVersion(lastVersion, Version) >= 0 ? lastVersion : Version;
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace DALVEDEX
                 {
                     lastVersion = VersionDict[oTemp.Id.ToLower()];
                 }
-                if (String.Compare(oTemp.Version, lastVersion) >= 0)
+                if (Com.CompareVersion(oTemp.Version, lastVersion) >= 0)
                 {
                     //无须更新
                     btn.Tag = ComponentFiles[j];
@@ -109,7 +109,7 @@ namespace DALVEDEX
                 this.Controls.Add(btn);
                 idList.Add(oTemp.Id.ToLower());
 
-                if (String.Compare(oTemp.Version, lastVersion) >= 0
+                if (Com.CompareVersion(oTemp.Version, lastVersion) >= 0
                     && !String.IsNullOrEmpty(CaType))
                 {
                     if (CaType.ToLower().Equals(oTemp.Id.ToLower()))

@@ -82,6 +82,8 @@ namespace DALVEDEX.Tests
             _f.Write("LastVersion.json", "{\"version\":\"20210101\",\"QUATETIX\":\"20201204\"}");
             Assert.Equal("20210101", Com.GetLastVersionFromRemote());
             Assert.Equal("20201204", Com.GetLastVersionDictFromRemote()["quatetix"]);
+            // 各窗体据此判断插件是否需要更新：1.10 比 1.9 新
+            Assert.True(Com.CompareVersion("1.10", "1.9") > 0);
             File.Delete(Path.Combine(_f.Folder, "LastVersion.json"));
             Assert.Null(Com.GetLastVersionFromRemote());
             Assert.Null(Com.GetLastVersionDictFromRemote());
