@@ -42,10 +42,14 @@ namespace DALVEDEX
                 httpHelper.ErrorMsg += ErrorMsg;
                 httpHelper.DownFile(downFileUrl, downFilePath, $"DALVEDEX_UP_{P}", Guid.NewGuid().ToString());
             });
+            // 后台线程：窗口关闭、程序退出时不等下载结束
+            t.IsBackground = true;
             t.Start();
         }
         void dn_prc(long value, long max, string contextId = "")
         {
+            // 窗口已关闭（更新已取消）时不再处理下载的进度、结果与错误
+            if (IsDisposed) return;
             if (InvokeRequired)
             {
                 Invoke(new HttpHelper.DownLoadProgressChangedEventHandler(dn_prc), new object[] { value,max,contextId });
@@ -59,6 +63,7 @@ namespace DALVEDEX
 
         void dn_completed(string downFilePath, string contextId = "")
         {
+            if (IsDisposed) return;
             if (InvokeRequired)
             {
                 Invoke(new HttpHelper.DownLoadCompletedEventHandler(dn_completed), new object[] { downFilePath,contextId });
@@ -81,6 +86,7 @@ namespace DALVEDEX
 
         void ErrorMsg(string content, string contextId = "")
         {
+            if (IsDisposed) return;
             if (InvokeRequired)
             {
                 Invoke(new HttpHelper.ErrorMsgEventHandler(ErrorMsg), new object[] { content, contextId });
@@ -97,7 +103,8 @@ namespace DALVEDEX
 
         private void FrmUp_FormClosed(object sender, FormClosedEventArgs e)
         {
-
+            // 关闭更新窗口即取消更新，隐藏的选择窗体随之退出
+            Application.Exit();
         }
     }
 }

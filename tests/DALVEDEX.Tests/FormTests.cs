@@ -3,6 +3,8 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -98,6 +100,48 @@ namespace DALVEDEX.Tests
             Assert.Equal(link, File.ReadAllText(marker));
             Assert.True(File.Exists(Path.Combine(up, "QUATETIX_20991231.exe")));
             Assert.False(File.Exists(Path.Combine(up, "QUATETIX_20991231.exe.sxdl")));
+
+            // 下载中关闭更新窗口：程序结束，之后下载完成也不启动安装程序
+            File.Delete(marker);
+            File.Delete(Path.Combine(up, "QUATETIX_20991231.exe"));
+            TcpListener hold = new TcpListener(IPAddress.Loopback, 0);
+            hold.Start();
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            try
+            {
+                Ui.Run(Seal("http://docs.example/b.pdf", "http://site.example/up", null, ""), (f, m) =>
+                {
+                    if (FormName(f) == "FrmLauncher")
+                    {
+                        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)hold.LocalEndpoint).Port);
+                        return Ui.Click(f, "更新版本");
+                    }
+                    if (FormName(f) != "FrmUp") return false;
+                    f.BeginInvoke(new Action(f.Close));
+                    return true;
+                });
+                byte[] exe = File.ReadAllBytes(cp.OutputAssembly);
+                using (TcpClient c = hold.AcceptTcpClient())
+                using (StreamReader request = new StreamReader(c.GetStream()))
+                {
+                    while (!string.IsNullOrEmpty(request.ReadLine())) { }
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + exe.Length + "\r\n\r\n");
+                    c.GetStream().Write(head, 0, head.Length);
+                    c.GetStream().Write(exe, 0, exe.Length);
+                }
+                FileInfo sxdl = new FileInfo(Path.Combine(up, "QUATETIX_20991231.exe.sxdl"));
+                for (int i = 0; i < 50 && !(sxdl.Exists && sxdl.Length == exe.Length); i++) { Thread.Sleep(100); sxdl.Refresh(); }
+                Thread.Sleep(1000);
+                // 下载线程安静地下完，不再调用已关闭的窗口
+                Assert.Equal(exe.Length, sxdl.Length);
+                Assert.False(File.Exists(marker));
+                Assert.False(File.Exists(Path.Combine(up, "QUATETIX_20991231.exe")));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                hold.Stop();
+            }
         }
 
         [Fact]
