@@ -18,6 +18,7 @@ namespace DORTELOR
             // absent.
             RegistryKey RegistryKey = Local_Machine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + uid);
             if (RegistryKey == null) RegistryKey = Local_Machine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + uid);
+            using (RegistryKey)
             if (RegistryKey != null)
             {
                 // A missing DisplayVersion becomes "*", so passing "*" matches an installed
@@ -40,6 +41,7 @@ namespace DORTELOR
             RegistryKey Local_Machine = Microsoft.Win32.Registry.LocalMachine;
             RegistryKey RegistryKey = Local_Machine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + uid);
             if (RegistryKey == null) RegistryKey = Local_Machine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + uid);
+            using (RegistryKey)
             if (RegistryKey != null)
             {
                 if (list.Contains((RegistryKey.GetValue("DisplayVersion") ?? "*").ToString()))
