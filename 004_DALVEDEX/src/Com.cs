@@ -67,6 +67,7 @@ namespace DALVEDEX
                 }
                 catch (Exception)
                 {
+                    File.Delete(assemblyFileName + ".old");
                     File.Move(assemblyFileName, assemblyFileName + ".old");
                 }
             }

@@ -36,7 +36,10 @@ namespace CA.IPdfHandler
                 }
                 catch (Exception)
                 {
+                    //加载失败：移开该文件（替换上次留下的），并把原因交给调用方
+                    File.Delete(filePath + ".old");
                     File.Move(filePath, filePath + ".old");
+                    throw;
                 }
             }
             if (obj != null)
