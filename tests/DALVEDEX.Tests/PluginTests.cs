@@ -18,7 +18,13 @@ namespace DALVEDEX.Tests
 
     public class PluginTests
     {
-        private static readonly string Plugins = AppDomain.CurrentDomain.BaseDirectory + "Plugins";
+        private static readonly string Plugins;
+
+        static PluginTests()
+        {
+            TestHostBase.Init();
+            Plugins = AppDomain.CurrentDomain.BaseDirectory + "Plugins";
+        }
 
         [Fact]
         public void ComponentFilesKeepsOnlyCAPlugins()

@@ -17,6 +17,7 @@ namespace DALVEDEX.Tests
 
         public ServerFixture()
         {
+            TestHostBase.Init();
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
