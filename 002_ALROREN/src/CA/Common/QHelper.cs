@@ -126,13 +126,13 @@ namespace CA.Common
             _respJson = null;
 
             // The resume record is named after contextId, so the same id resumes an interrupted
-            // transfer; an empty id shares one ".qnp" file across all uploads.
+            // transfer; an empty id gets a record of its own and never resumes another upload.
             string recordPath = Path.GetFullPath(@"c:\dalvedex\Qiniu\");
-            string resumeFileName = recordPath + contextId + ".qnp";
+            string resumeFileName = recordPath + (string.IsNullOrEmpty(contextId) ? Guid.NewGuid().ToString() : contextId) + ".qnp";
             if (!Directory.Exists(recordPath)) Directory.CreateDirectory(recordPath);
 
             Qiniu.IO.ResumableUploader up = new Qiniu.IO.ResumableUploader(false, ChunkUnit.U4096K);
-            Qiniu.IO.Model.UploadProgressHandler ph = new Qiniu.IO.Model.UploadProgressHandler(DALVEDEXOnUploadProgressChanged);
+            Qiniu.IO.Model.UploadProgressHandler ph = new Qiniu.IO.Model.UploadProgressHandler((uploadedBytes, totalBytes) => DALVEDEXOnUploadProgressChanged(uploadedBytes, totalBytes, contextId));
 
             // 3 is the retry count handed to the uploader; any code other than 200 counts as
             // failure.
@@ -143,13 +143,13 @@ namespace CA.Common
             return hr.Text;
         }
 
-        private static void DALVEDEXOnUploadProgressChanged(long uploadedBytes, long totalBytes)
+        private static void DALVEDEXOnUploadProgressChanged(long uploadedBytes, long totalBytes, string contextId)
         {
             if (UpLoadProgressChanged != null)
             {
                 // Progress is scaled to 0..100 before raising the event; totalBytes of zero would
                 // divide by zero.
-                UpLoadProgressChanged(Convert.ToInt32(uploadedBytes * 100 / totalBytes), 100, "正在上传签章文件");
+                UpLoadProgressChanged(Convert.ToInt32(uploadedBytes * 100 / totalBytes), 100, "正在上传签章文件", contextId);
             }
         }
 
