@@ -4,6 +4,7 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 using DORTELOR;
@@ -84,7 +85,7 @@ namespace DALVEDEX
             for (int j = 0; j < compLen; j++)
             {
                 oTemp = Com.GetCAObjInOneDLL(ComponentFiles[j]);
-                if (oTemp == null || !oTemp.SupportLO || disca.Contains(oTemp.Id.ToLower()))//不使用登录插件或被禁用的插件
+                if (oTemp == null || !oTemp.SupportLO || Regex.IsMatch(disca, @"\b" + Regex.Escape(oTemp.Id.ToLower()) + @"\b"))//不使用登录插件或被禁用的插件
                 {
                     this.Height -= 80;
                     continue;

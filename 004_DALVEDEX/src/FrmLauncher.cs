@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 using DORTELOR;
@@ -62,7 +63,7 @@ namespace DALVEDEX
             for (int j = 0; j < compLen; j++)
             {
                 oTemp = Com.GetCAObjInOneDLL(ComponentFiles[j]);
-                if (oTemp == null || disca.Contains(oTemp.Id.ToLower()))//被禁用的插件
+                if (oTemp == null || Regex.IsMatch(disca, @"\b" + Regex.Escape(oTemp.Id.ToLower()) + @"\b"))//被禁用的插件
                 {
                     this.Height -= 80;
                     continue;
