@@ -103,8 +103,8 @@ namespace DALVEDEX
 
         private void FrmUp_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // 关闭更新窗口即取消更新，隐藏的选择窗体随之退出
-            Application.Exit();
+            // 用户关闭更新窗口即取消更新，隐藏的选择窗体随之退出
+            if (e.CloseReason == CloseReason.UserClosing) Application.Exit();
         }
     }
 }
