@@ -121,7 +121,9 @@ namespace DALVEDEX.Tests
                     return true;
                 });
                 byte[] exe = File.ReadAllBytes(cp.OutputAssembly);
-                using (TcpClient c = hold.AcceptTcpClient())
+                System.Threading.Tasks.Task<TcpClient> accept = hold.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(10000), "未收到下载请求");
+                using (TcpClient c = accept.Result)
                 using (StreamReader request = new StreamReader(c.GetStream()))
                 {
                     while (!string.IsNullOrEmpty(request.ReadLine())) { }
