@@ -15,19 +15,19 @@ namespace CA.Common
         /// </summary>
         public void GetArg(string val)
         {
-            var overArgs = Common.FromUrlSafeBase64String(val).Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            var args = Common.FromUrlSafeBase64String(val).Split("&".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (var oni in overArgs)
+            foreach (var item in args)
             {
                 // Items of two characters or fewer carry no value and are skipped; unknown letters
                 // are ignored, and a later item with the same letter replaces an earlier one.
-                if (oni.Length > 2)
+                if (item.Length > 2)
                 {
-                    var oniVal = Common.FromUrlSafeBase64String(oni.Substring(2));
-                    if (oni[0] == 'U') Url = oniVal;
-                    if (oni[0] == 'I') Id = oniVal;
-                    if (oni[0] == 'S') Up = oniVal;
-                    if (oni[0] == 'P') Params = oniVal;
+                    var v = Common.FromUrlSafeBase64String(item.Substring(2));
+                    if (item[0] == 'U') Url = v;
+                    if (item[0] == 'I') Id = v;
+                    if (item[0] == 'S') Up = v;
+                    if (item[0] == 'P') Params = v;
                 }
             }
 
