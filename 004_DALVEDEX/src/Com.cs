@@ -136,14 +136,14 @@ namespace DALVEDEX
         public static String GetCaNameByType(String caType)
         {
             String rst = "";
-            if (___Type___.ContainsKey(caType))
+            if (CaNameDict.ContainsKey(caType))
             {
-                rst = ___Type___[caType];
+                rst = CaNameDict[caType];
             }
             return rst;
         }
 
-        private static Dictionary<String, String> ___Type___ = new Dictionary<string, string>()
+        private static Dictionary<String, String> CaNameDict = new Dictionary<string, string>()
         {
             {"szca", "深圳CA签章软件"}, {"fjca", "福建CA签章软件"}, {"hnca", "湖南CA签章软件"},
             {"hbca", "河北CA签章软件"}, {"ktca", "凯特CA签章软件"}, {"lnca", "辽宁CA签章软件"},
