@@ -9,26 +9,26 @@ namespace DALVEDEX
 {
     public partial class FrmUp : Form
     {
-        private string P;
+        private string InstallerName;
        private  string SArg;
-        public FrmUp(string p,string sArg)
+        public FrmUp(string installerName,string sArg)
         {
             InitializeComponent();
-            P = p;
+            InstallerName = installerName;
             SArg = sArg;
         }
 
         private void FrmUp_Load(object sender, EventArgs e)
         {
-            label_tips.Text = $"正在下载更新：{P}";
+            label_tips.Text = $"正在下载更新：{InstallerName}";
             // 安装程序下载到当前用户自己的目录，其他用户无法替换它
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dalvedex", "up");
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
             }
-            var downFilePath = $"{path}\\{P}.exe.sxdl";
-            var downFileUrl = $"{"http://download.example"}/{P}.exe";
+            var downFilePath = $"{path}\\{InstallerName}.exe.sxdl";
+            var downFileUrl = $"http://download.example/{InstallerName}.exe";
             if (File.Exists(downFilePath))
             {
                 File.Delete(downFilePath);
@@ -40,7 +40,7 @@ namespace DALVEDEX
                 httpHelper.DownLoadCompleted += dn_completed;
                 httpHelper.DownLoadProgressChanged += dn_prc;
                 httpHelper.ErrorMsg += ErrorMsg;
-                httpHelper.DownFile(downFileUrl, downFilePath, $"DALVEDEX_UP_{P}", Guid.NewGuid().ToString());
+                httpHelper.DownFile(downFileUrl, downFilePath, $"DALVEDEX_UP_{InstallerName}", Guid.NewGuid().ToString());
             });
             // 后台线程：窗口关闭、程序退出时不等下载结束
             t.IsBackground = true;
@@ -70,7 +70,7 @@ namespace DALVEDEX
             }
             else
             {
-                label_tips.Text = $"下载完成：{P}";
+                label_tips.Text = $"下载完成：{InstallerName}";
                 var replace = downFilePath.Replace(".sxdl", "");
                 if (File.Exists(replace))
                 {
