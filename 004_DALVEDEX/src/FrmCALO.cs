@@ -210,15 +210,15 @@ namespace DALVEDEX
                 Ass = Assembly.LoadFrom(dllPath);
                 CA = Ass.CreateInstance(String.Format("{0}.CA", Ass.GetName().Name)) as DORTELOR.DORTELORInterface;
                 CA.LO_Init();
-                String v = CA.LO_Sign(arg.Data);
-                String v2 = CA.LO_GetCertData();
+                String signData = CA.LO_Sign(arg.Data);
+                String certData = CA.LO_GetCertData();
                 Dictionary<String, String> dict = CA.LO_GetSignInfo();
 
                 System.Net.WebClient webClient = new System.Net.WebClient();
                 System.Collections.Specialized.NameValueCollection nv = new System.Collections.Specialized.NameValueCollection();
                 nv.Add("Id", arg.Id);
-                nv.Add("SignData", v);
-                nv.Add("CertData", v2);
+                nv.Add("SignData", signData);
+                nv.Add("CertData", certData);
                 nv.Add("p", arg.Params);
                 nv.Add("caType", CA.Id.ToLower());
                 nv.Add("Version", CA.Version);
