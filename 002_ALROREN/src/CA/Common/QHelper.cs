@@ -184,25 +184,25 @@ namespace CA.Common
                     // A token must have exactly three colon-separated parts; the third is URL-safe
                     // Base64 JSON whose "scope" together with the first part selects the upload
                     // zone.
-                    var arsp = upToken.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    if (arsp.Length != 3)
+                    var tokenParts = upToken.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    if (tokenParts.Length != 3)
                     {
                         throw new Exception("请求令牌错误，格式错误");
                     }
 
                     try
                     {
-                        var srsp = Common.FromUrlSafeBase64String(arsp[2]);
-                        JObject sr = (JObject)JsonConvert.DeserializeObject(srsp);
+                        var policyJson = Common.FromUrlSafeBase64String(tokenParts[2]);
+                        JObject policy = (JObject)JsonConvert.DeserializeObject(policyJson);
 
-                        string scope = (sr["scope"] ?? "").ToString();
+                        string scope = (policy["scope"] ?? "").ToString();
 
                         if (string.IsNullOrEmpty(scope))
                         {
                             throw new Exception("请求令牌错误，区域错误");
                         }
 
-                        Qiniu.Common.Config.SetZone(Qiniu.Common.ZoneHelper.QueryZone(arsp[0], scope), false);
+                        Qiniu.Common.Config.SetZone(Qiniu.Common.ZoneHelper.QueryZone(tokenParts[0], scope), false);
                     }
                     catch (Exception ez)
                     {
